@@ -118,7 +118,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
 
 
-                        DataCollection<Entity> lstautoconfigurationdata = new DataCollection<Entity>();
+                        DataCollection<Entity> lstautoconfigurationdata = new DataCollection<Entity>(0);
 
                         lstautoconfigurationdata = service.RetrieveMultiple(querycustomfield).Entities;
 
