@@ -12,10 +12,10 @@ namespace Microsoft.Crm.Sdk.Samples
 {
     public class AutoNumberService : IPlugin
     {
-        IOrganizationService service = null;
-        Guid createid;
-        string contextPrimaryEntityName;
-        string autonumber;
+        [ThreadStatic] static IOrganizationService service;
+        [ThreadStatic] static Guid createid;
+        [ThreadStatic] static string contextPrimaryEntityName;
+        [ThreadStatic] static string autonumber;
         public void Execute(IServiceProvider serviceProvider)
         {
             ITracingService objtracingservice = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
@@ -603,13 +603,13 @@ namespace Microsoft.Crm.Sdk.Samples
                 }
 
 
-                if (!configurataiondata.Attributes.Contains("auto_current_position"))
+                if (!appentity.Attributes.Contains("auto_current_position"))
                 {
                     latestgeneratedvalue = (Convert.ToInt32(latestposition) - autoincrementby).ToString();
                 }
                 else
                 {
-                    latestgeneratedvalue = configurataiondata.Attributes["auto_current_position"].ToString();
+                    latestgeneratedvalue = appentity.Attributes["auto_current_position"].ToString();
                 }
 
                 autonumber = (Convert.ToInt32(latestgeneratedvalue) + autoincrementby).ToString();
@@ -641,7 +641,7 @@ namespace Microsoft.Crm.Sdk.Samples
             }
             catch (Exception)
             {
-                return "";
+                throw;
             }
         }
 

@@ -1,5 +1,7 @@
 using Microsoft.Xrm.Sdk;
 using System;
+using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 
 namespace Microsoft.Crm.Sdk.Samples
@@ -33,17 +35,24 @@ namespace Microsoft.Crm.Sdk.Samples
         {
             CreateAccount("Contoso");
             Assert.Equal("Con-AC0001-" + YearSlashMonth(), host.Plugin.getLatestValue(configuration));
+
+            //the platform runs one cached instance for records created at the same time on other threads
+            Thread other = new Thread(() => CreateAccount("Fabrikam"));
+            other.Start();
+            other.Join();
+            Assert.Equal("Con-AC0001-" + YearSlashMonth(), host.Plugin.getLatestValue(configuration));
         }
 
         [Fact]
         public void CountsOnPadsAndLeavesOutWhatIsNotThere()
         {
             CreateAccount("Contoso");
-            configuration["auto_current_position"] = "0007";
+            //the current position is the stored one, not the one fetched before
+            host.Organization.Update(new Entity("auto_configuration", configuration.Id) { ["auto_current_position"] = "0007" });
             configuration["auto_auto_increment_by"] = 3;
             Assert.Equal("Con-AC0010-" + YearSlashMonth(), host.Plugin.getLatestValue(configuration));
 
-            configuration.Attributes.Remove("auto_current_position");
+            host.Organization.Update(new Entity("auto_configuration", configuration.Id) { ["auto_current_position"] = null });
             configuration["auto_auto_increment_by"] = 1;
             CreateAccount(null);
             Assert.Equal("AC0001-" + YearSlashMonth(), host.Plugin.getLatestValue(configuration));
@@ -60,11 +69,11 @@ namespace Microsoft.Crm.Sdk.Samples
         }
 
         [Fact]
-        public void MissingAttributeGivesEmpty()
+        public void MissingAttributeIsNotDropped()
         {
             CreateAccount("Contoso");
             configuration.Attributes.Remove("auto_main_separator");
-            Assert.Equal("", host.Plugin.getLatestValue(configuration));
+            Assert.Throws<KeyNotFoundException>(() => host.Plugin.getLatestValue(configuration));
         }
     }
 }
