@@ -103,7 +103,7 @@ namespace Microsoft.Crm.Sdk.Samples
                     if (isvalidrole)
                     {
 
-                        #region fecthquerytoget all active configuration data
+                        #region fetch query to get all active configuration data
                         QueryExpression querycustomfield = new QueryExpression();
                         querycustomfield.Distinct = false;
                         querycustomfield.EntityName = "auto_configuration";
@@ -112,9 +112,9 @@ namespace Microsoft.Crm.Sdk.Samples
                         querycustomfield.ColumnSet = new ColumnSet("auto_configurationid", "auto_entity", "auto_entity_value", "auto_current_position", "auto_field", "auto_field_value", "auto_number_length", "auto_prefix", "auto_start_position", "auto_isactive", "auto_prefix_entity_field", "auto_prefix_letter", "auto_prefix_is_date_generate", "auto_prefix_date_format", "auto_prefix_separator", "auto_prefix_is_with_date_separator", "auto_prefix_date_separator", "auto_suffix_entity_field", "auto_suffix_letter", "auto_suffix_is_date_generate", "auto_suffix_date_format", "auto_suffix_separator", "auto_suffix_is_with_date_separator", "auto_suffix_date_separator", "auto_auto_increment_by", "auto_main_separator", "auto_suffix");
                         #endregion
 
-                        FilterExpression querycustomfieldfilterexpress1 = new FilterExpression { FilterOperator = LogicalOperator.And };
-                        querycustomfieldfilterexpress1.Conditions.Add(new ConditionExpression("auto_entity_value", ConditionOperator.Equal, context.PrimaryEntityName.ToString()));
-                        querycustomfield.Criteria.Filters.Add(querycustomfieldfilterexpress1);
+                        FilterExpression querycustomfieldfilterexpress = new FilterExpression { FilterOperator = LogicalOperator.And };
+                        querycustomfieldfilterexpress.Conditions.Add(new ConditionExpression("auto_entity_value", ConditionOperator.Equal, context.PrimaryEntityName.ToString()));
+                        querycustomfield.Criteria.Filters.Add(querycustomfieldfilterexpress);
 
 
 
@@ -122,7 +122,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
                         lstautoconfigurationdata = service.RetrieveMultiple(querycustomfield).Entities;
 
-                        #endregion fecthquerytoget all active configuration data
+                        #endregion fetch query to get all active configuration data
 
                         if (lstautoconfigurationdata.Count > 0)
                         {
@@ -232,18 +232,18 @@ namespace Microsoft.Crm.Sdk.Samples
                                     for (int j = 0; j < 3; j++)
                                     {
                                         //to prevent duplicate autonumber.
-                                        QueryExpression querysignature = new QueryExpression();
-                                        querysignature.Distinct = false;
-                                        querysignature.EntityName = context.PrimaryEntityName;
-                                        querysignature.ColumnSet = new ColumnSet(fieldname);
+                                        QueryExpression queryduplicate = new QueryExpression();
+                                        queryduplicate.Distinct = false;
+                                        queryduplicate.EntityName = context.PrimaryEntityName;
+                                        queryduplicate.ColumnSet = new ColumnSet(fieldname);
 
-                                        FilterExpression querysignaturefilterexpress = new FilterExpression { FilterOperator = LogicalOperator.And };
-                                        querysignaturefilterexpress.Conditions.Add(new ConditionExpression(fieldname, ConditionOperator.Equal, newautonumber));
-                                        querysignature.Criteria.Filters.Add(querysignaturefilterexpress);
+                                        FilterExpression queryduplicatefilterexpress = new FilterExpression { FilterOperator = LogicalOperator.And };
+                                        queryduplicatefilterexpress.Conditions.Add(new ConditionExpression(fieldname, ConditionOperator.Equal, newautonumber));
+                                        queryduplicate.Criteria.Filters.Add(queryduplicatefilterexpress);
 
 
 
-                                        DataCollection<Entity> lstduplicaterecord = service.RetrieveMultiple(querysignature).Entities;
+                                        DataCollection<Entity> lstduplicaterecord = service.RetrieveMultiple(queryduplicate).Entities;
 
                                         if (lstduplicaterecord.Count == 0)
                                         {
@@ -275,95 +275,95 @@ namespace Microsoft.Crm.Sdk.Samples
                 {
                     throw new InvalidPluginExecutionException("An error occurred while updating Field : " + e, e);
                 }
-                catch (Exception indexoutofRange)
+                catch (Exception ex)
                 {
-                    objtracingservice.Trace("FollowupPlugin: {0}", indexoutofRange.ToString());
+                    objtracingservice.Trace("FollowupPlugin: {0}", ex.ToString());
                     throw new InvalidPluginExecutionException(string.Format("Handling custom exception : {0}",
-                        indexoutofRange.Message), indexoutofRange);
+                        ex.Message), ex);
                 }
             }
         }
 
-        public string getLatestValue(Entity configurataiondata)
+        public string getLatestValue(Entity configurationdata)
         {
             try
             {
                 ColumnSet columncurrentposition = new ColumnSet("auto_current_position", "auto_start_position");
 
-                Guid configurationguid = new Guid(configurataiondata.Attributes["auto_configurationid"].ToString());
+                Guid configurationguid = new Guid(configurationdata.Attributes["auto_configurationid"].ToString());
                 Entity appentity = service.Retrieve("auto_configuration", configurationguid, columncurrentposition);
 
-                string latestposition = appentity.Attributes["auto_start_position"].ToString();
+                string startposition = appentity.Attributes["auto_start_position"].ToString();
 
                 string latestgeneratedvalue = string.Empty;
 
-                int autoincrementby = Convert.ToInt32(configurataiondata.Attributes["auto_auto_increment_by"].ToString());
-                string mainseparator = configurataiondata.Attributes["auto_main_separator"].ToString();
+                int autoincrementby = Convert.ToInt32(configurationdata.Attributes["auto_auto_increment_by"].ToString());
+                string mainseparator = configurationdata.Attributes["auto_main_separator"].ToString();
                 if (mainseparator == "select")
                     mainseparator = "";
 
                 //prefixentityfield
                 string prefixentityfield = "";
-                if (configurataiondata.Attributes.Contains("auto_prefix_entity_field"))
-                    prefixentityfield = configurataiondata.Attributes["auto_prefix_entity_field"].ToString();
+                if (configurationdata.Attributes.Contains("auto_prefix_entity_field"))
+                    prefixentityfield = configurationdata.Attributes["auto_prefix_entity_field"].ToString();
 
                 //prefixletter
                 string prefixletter = "";
-                if (configurataiondata.Attributes.Contains("auto_prefix_letter"))
-                    prefixletter = configurataiondata.Attributes["auto_prefix_letter"].ToString();
+                if (configurationdata.Attributes.Contains("auto_prefix_letter"))
+                    prefixletter = configurationdata.Attributes["auto_prefix_letter"].ToString();
 
                 //prefixisdategenerate
                 bool prefixisdategenerate = false;
-                if (configurataiondata.Attributes.Contains("auto_prefix_is_date_generate"))
-                    prefixisdategenerate = Convert.ToBoolean(configurataiondata.Attributes["auto_prefix_is_date_generate"].ToString());
+                if (configurationdata.Attributes.Contains("auto_prefix_is_date_generate"))
+                    prefixisdategenerate = Convert.ToBoolean(configurationdata.Attributes["auto_prefix_is_date_generate"].ToString());
 
                 //prefixdateformat
                 string prefixdateformat = "";
-                if (configurataiondata.Attributes.Contains("auto_prefix_date_format"))
-                    prefixdateformat = configurataiondata.Attributes["auto_prefix_date_format"].ToString();
+                if (configurationdata.Attributes.Contains("auto_prefix_date_format"))
+                    prefixdateformat = configurationdata.Attributes["auto_prefix_date_format"].ToString();
 
                 //prefixseparator
                 string prefixseparator = "";
-                if (configurataiondata.Attributes.Contains("auto_prefix_separator"))
-                    prefixseparator = configurataiondata.Attributes["auto_prefix_separator"].ToString();
+                if (configurationdata.Attributes.Contains("auto_prefix_separator"))
+                    prefixseparator = configurationdata.Attributes["auto_prefix_separator"].ToString();
                 if (prefixseparator == "select")
                     prefixseparator = "";
 
 
-                bool prefixiswithdateseparator = Convert.ToBoolean(configurataiondata.Attributes["auto_prefix_is_with_date_separator"].ToString());
+                bool prefixiswithdateseparator = Convert.ToBoolean(configurationdata.Attributes["auto_prefix_is_with_date_separator"].ToString());
 
-                string prefixdateseparator = configurataiondata.Attributes["auto_prefix_date_separator"].ToString();
+                string prefixdateseparator = configurationdata.Attributes["auto_prefix_date_separator"].ToString();
 
                 //suffixentityfield
                 string suffixentityfield = "";
-                if (configurataiondata.Attributes.Contains("auto_suffix_entity_field"))
-                    suffixentityfield = configurataiondata.Attributes["auto_suffix_entity_field"].ToString();
+                if (configurationdata.Attributes.Contains("auto_suffix_entity_field"))
+                    suffixentityfield = configurationdata.Attributes["auto_suffix_entity_field"].ToString();
 
                 //suffixletter
                 string suffixletter = "";
-                if (configurataiondata.Attributes.Contains("auto_suffix_letter"))
-                    suffixletter = configurataiondata.Attributes["auto_suffix_letter"].ToString();
+                if (configurationdata.Attributes.Contains("auto_suffix_letter"))
+                    suffixletter = configurationdata.Attributes["auto_suffix_letter"].ToString();
 
-                bool suffixisdategenerate = Convert.ToBoolean(configurataiondata.Attributes["auto_suffix_is_date_generate"].ToString());
+                bool suffixisdategenerate = Convert.ToBoolean(configurationdata.Attributes["auto_suffix_is_date_generate"].ToString());
 
-                string suffixdateformate = configurataiondata.Attributes["auto_suffix_date_format"].ToString();
+                string suffixdateformat = configurationdata.Attributes["auto_suffix_date_format"].ToString();
 
-                string suffixseparator = configurataiondata.Attributes["auto_suffix_separator"].ToString();
+                string suffixseparator = configurationdata.Attributes["auto_suffix_separator"].ToString();
                 if (suffixseparator == "select")
                     suffixseparator = "";
 
-                bool suffixiswithdateseparator = Convert.ToBoolean(configurataiondata.Attributes["auto_suffix_is_with_date_separator"].ToString());
+                bool suffixiswithdateseparator = Convert.ToBoolean(configurationdata.Attributes["auto_suffix_is_with_date_separator"].ToString());
 
-                string suffixdateseparator = configurataiondata.Attributes["auto_suffix_date_separator"].ToString();
+                string suffixdateseparator = configurationdata.Attributes["auto_suffix_date_separator"].ToString();
 
                 string prefix = "";
                 string suffix = "";
                 string prefixentityext = "";
                 string suffixentityext = "";
-                if (configurataiondata.Attributes.Contains("auto_prefix"))
-                    prefix = configurataiondata.Attributes["auto_prefix"].ToString();
-                if (configurataiondata.Attributes.Contains("auto_suffix"))
-                    suffix = configurataiondata.Attributes["auto_suffix"].ToString();
+                if (configurationdata.Attributes.Contains("auto_prefix"))
+                    prefix = configurationdata.Attributes["auto_prefix"].ToString();
+                if (configurationdata.Attributes.Contains("auto_suffix"))
+                    suffix = configurationdata.Attributes["auto_suffix"].ToString();
 
                 //get field value
 
@@ -502,7 +502,7 @@ namespace Microsoft.Crm.Sdk.Samples
                 }
                 if (suffixisdategenerate)
                 {
-                    string[] dateformat = suffixdateformate.Split(',');
+                    string[] dateformat = suffixdateformat.Split(',');
                     string format1 = dateformat[0];
                     string format2 = dateformat[1];
                     string format3 = dateformat[2];
@@ -605,7 +605,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
                 if (!appentity.Attributes.Contains("auto_current_position"))
                 {
-                    latestgeneratedvalue = (Convert.ToInt32(latestposition) - autoincrementby).ToString();
+                    latestgeneratedvalue = (Convert.ToInt32(startposition) - autoincrementby).ToString();
                 }
                 else
                 {
@@ -614,9 +614,9 @@ namespace Microsoft.Crm.Sdk.Samples
 
                 autonumber = (Convert.ToInt32(latestgeneratedvalue) + autoincrementby).ToString();
 
-                if (autonumber.Length < latestposition.Length)
+                if (autonumber.Length < startposition.Length)
                 {
-                    autonumber = Convert.ToInt32(autonumber).ToString(new String('0', latestposition.Length)).ToString();
+                    autonumber = Convert.ToInt32(autonumber).ToString(new String('0', startposition.Length)).ToString();
                 }
 
                 string mainprefixfinal = "";
