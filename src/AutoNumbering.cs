@@ -37,7 +37,7 @@ namespace Microsoft.Crm.Sdk.Samples
                 {
                     IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
 
-                    service = (IOrganizationService)factory.CreateOrganizationService((Guid?)context.UserId);
+                    service = factory.CreateOrganizationService(context.UserId);
 
                     createid = context.PrimaryEntityId;
                     contextPrimaryEntityName = context.PrimaryEntityName;
@@ -103,7 +103,7 @@ namespace Microsoft.Crm.Sdk.Samples
                     if (isvalidrole)
                     {
 
-                        #region fetch query to get all active configuration data
+                        #region fecthquerytoget all active configuration data
                         QueryExpression querycustomfield = new QueryExpression();
                         querycustomfield.Distinct = false;
                         querycustomfield.EntityName = "auto_configuration";
@@ -112,17 +112,15 @@ namespace Microsoft.Crm.Sdk.Samples
                         querycustomfield.ColumnSet = new ColumnSet("auto_configurationid", "auto_entity", "auto_entity_value", "auto_current_position", "auto_field", "auto_field_value", "auto_number_length", "auto_prefix", "auto_start_position", "auto_isactive", "auto_prefix_entity_field", "auto_prefix_letter", "auto_prefix_is_date_generate", "auto_prefix_date_format", "auto_prefix_separator", "auto_prefix_is_with_date_separator", "auto_prefix_date_separator", "auto_suffix_entity_field", "auto_suffix_letter", "auto_suffix_is_date_generate", "auto_suffix_date_format", "auto_suffix_separator", "auto_suffix_is_with_date_separator", "auto_suffix_date_separator", "auto_auto_increment_by", "auto_main_separator", "auto_suffix");
                         #endregion
 
-                        FilterExpression querycustomfieldfilterexpress = new FilterExpression { FilterOperator = LogicalOperator.And };
-                        querycustomfieldfilterexpress.Conditions.Add(new ConditionExpression("auto_entity_value", ConditionOperator.Equal, context.PrimaryEntityName.ToString()));
-                        querycustomfield.Criteria.Filters.Add(querycustomfieldfilterexpress);
+                        FilterExpression querycustomfieldfilterexpress1 = new FilterExpression { FilterOperator = LogicalOperator.And };
+                        querycustomfieldfilterexpress1.Conditions.Add(new ConditionExpression("auto_entity_value", ConditionOperator.Equal, context.PrimaryEntityName.ToString()));
+                        querycustomfield.Criteria.Filters.Add(querycustomfieldfilterexpress1);
 
 
 
-                        DataCollection<Entity> lstautoconfigurationdata = new DataCollection<Entity>(0);
+                        DataCollection<Entity> lstautoconfigurationdata = service.RetrieveMultiple(querycustomfield).Entities;
 
-                        lstautoconfigurationdata = service.RetrieveMultiple(querycustomfield).Entities;
-
-                        #endregion fetch query to get all active configuration data
+                        #endregion fecthquerytoget all active configuration data
 
                         if (lstautoconfigurationdata.Count > 0)
                         {
@@ -249,16 +247,15 @@ namespace Microsoft.Crm.Sdk.Samples
                                         {
 
                                             //current auto number
-                                            Guid configurationguid = createid;
                                             ColumnSet columncurrentposition = new ColumnSet("auto_current_position");
 
                                             objentity[fieldname] = newautonumber;
                                             service.Update(objentity);
 
-                                            Guid configurationguid2 = new Guid(lstautoconfigurationdata[i].Attributes["auto_configurationid"].ToString());
-                                            Entity appentity3 = service.Retrieve("auto_configuration", configurationguid2, columncurrentposition);
-                                            appentity3["auto_current_position"] = autonumber;
-                                            service.Update(appentity3);
+                                            Guid configurationguid = new Guid(lstautoconfigurationdata[i].Attributes["auto_configurationid"].ToString());
+                                            Entity appentity = service.Retrieve("auto_configuration", configurationguid, columncurrentposition);
+                                            appentity["auto_current_position"] = autonumber;
+                                            service.Update(appentity);
                                             break;
                                         }
                                         //get latest auto number
@@ -390,7 +387,7 @@ namespace Microsoft.Crm.Sdk.Samples
                         {
                             prefixentityext = record.Attributes[prefixentityfield].ToString();
 
-                            int prefixentityfieldlength = Convert.ToInt32(prefixentityext.Length);
+                            int prefixentityfieldlength = prefixentityext.Length;
                             int prefixletterlength = Convert.ToInt32(prefixletter);
                             if (prefixentityfieldlength > prefixletterlength)
                             {
@@ -405,7 +402,7 @@ namespace Microsoft.Crm.Sdk.Samples
                         {
                             suffixentityext = record.Attributes[suffixentityfield].ToString();
 
-                            int suffixentityfieldlength = Convert.ToInt32(suffixentityext.Length);
+                            int suffixentityfieldlength = suffixentityext.Length;
                             int suffixletterlength = Convert.ToInt32(suffixletter);
                             if (suffixentityfieldlength > suffixletterlength)
                             {
@@ -616,7 +613,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
                 if (autonumber.Length < startposition.Length)
                 {
-                    autonumber = Convert.ToInt32(autonumber).ToString(new String('0', startposition.Length)).ToString();
+                    autonumber = Convert.ToInt32(autonumber).ToString(new String('0', startposition.Length));
                 }
 
                 string mainprefixfinal = "";
