@@ -224,8 +224,6 @@ namespace Microsoft.Crm.Sdk.Samples
                                     string fieldname = lstautoconfigurationdata[i].Attributes["auto_field_value"].ToString();
 
                                     string newautonumber = getLatestValue(lstautoconfigurationdata[i]);
-                                    if (newautonumber == "")
-                                        return;
 
                                     for (int j = 0; j < 3; j++)
                                     {
@@ -283,363 +281,356 @@ namespace Microsoft.Crm.Sdk.Samples
 
         public string getLatestValue(Entity configurationdata)
         {
-            try
+            ColumnSet columncurrentposition = new ColumnSet("auto_current_position", "auto_start_position");
+
+            Guid configurationguid = new Guid(configurationdata.Attributes["auto_configurationid"].ToString());
+            Entity appentity = service.Retrieve("auto_configuration", configurationguid, columncurrentposition);
+
+            string startposition = appentity.Attributes["auto_start_position"].ToString();
+
+            string latestgeneratedvalue = string.Empty;
+
+            int autoincrementby = Convert.ToInt32(configurationdata.Attributes["auto_auto_increment_by"].ToString());
+            string mainseparator = configurationdata.Attributes["auto_main_separator"].ToString();
+            if (mainseparator == "select")
+                mainseparator = "";
+
+            //prefixentityfield
+            string prefixentityfield = "";
+            if (configurationdata.Attributes.Contains("auto_prefix_entity_field"))
+                prefixentityfield = configurationdata.Attributes["auto_prefix_entity_field"].ToString();
+
+            //prefixletter
+            string prefixletter = "";
+            if (configurationdata.Attributes.Contains("auto_prefix_letter"))
+                prefixletter = configurationdata.Attributes["auto_prefix_letter"].ToString();
+
+            //prefixisdategenerate
+            bool prefixisdategenerate = false;
+            if (configurationdata.Attributes.Contains("auto_prefix_is_date_generate"))
+                prefixisdategenerate = Convert.ToBoolean(configurationdata.Attributes["auto_prefix_is_date_generate"].ToString());
+
+            //prefixdateformat
+            string prefixdateformat = "";
+            if (configurationdata.Attributes.Contains("auto_prefix_date_format"))
+                prefixdateformat = configurationdata.Attributes["auto_prefix_date_format"].ToString();
+
+            //prefixseparator
+            string prefixseparator = "";
+            if (configurationdata.Attributes.Contains("auto_prefix_separator"))
+                prefixseparator = configurationdata.Attributes["auto_prefix_separator"].ToString();
+            if (prefixseparator == "select")
+                prefixseparator = "";
+
+
+            bool prefixiswithdateseparator = Convert.ToBoolean(configurationdata.Attributes["auto_prefix_is_with_date_separator"].ToString());
+
+            string prefixdateseparator = configurationdata.Attributes["auto_prefix_date_separator"].ToString();
+
+            //suffixentityfield
+            string suffixentityfield = "";
+            if (configurationdata.Attributes.Contains("auto_suffix_entity_field"))
+                suffixentityfield = configurationdata.Attributes["auto_suffix_entity_field"].ToString();
+
+            //suffixletter
+            string suffixletter = "";
+            if (configurationdata.Attributes.Contains("auto_suffix_letter"))
+                suffixletter = configurationdata.Attributes["auto_suffix_letter"].ToString();
+
+            bool suffixisdategenerate = Convert.ToBoolean(configurationdata.Attributes["auto_suffix_is_date_generate"].ToString());
+
+            string suffixdateformat = configurationdata.Attributes["auto_suffix_date_format"].ToString();
+
+            string suffixseparator = configurationdata.Attributes["auto_suffix_separator"].ToString();
+            if (suffixseparator == "select")
+                suffixseparator = "";
+
+            bool suffixiswithdateseparator = Convert.ToBoolean(configurationdata.Attributes["auto_suffix_is_with_date_separator"].ToString());
+
+            string suffixdateseparator = configurationdata.Attributes["auto_suffix_date_separator"].ToString();
+
+            string prefix = "";
+            string suffix = "";
+            string prefixentityext = "";
+            string suffixentityext = "";
+            if (configurationdata.Attributes.Contains("auto_prefix"))
+                prefix = configurationdata.Attributes["auto_prefix"].ToString();
+            if (configurationdata.Attributes.Contains("auto_suffix"))
+                suffix = configurationdata.Attributes["auto_suffix"].ToString();
+
+            //get field value
+
+            Entity record = null;
+            if (prefixentityfield != "select" && suffixentityfield != "select")
             {
-                ColumnSet columncurrentposition = new ColumnSet("auto_current_position", "auto_start_position");
-
-                Guid configurationguid = new Guid(configurationdata.Attributes["auto_configurationid"].ToString());
-                Entity appentity = service.Retrieve("auto_configuration", configurationguid, columncurrentposition);
-
-                string startposition = appentity.Attributes["auto_start_position"].ToString();
-
-                string latestgeneratedvalue = string.Empty;
-
-                int autoincrementby = Convert.ToInt32(configurationdata.Attributes["auto_auto_increment_by"].ToString());
-                string mainseparator = configurationdata.Attributes["auto_main_separator"].ToString();
-                if (mainseparator == "select")
-                    mainseparator = "";
-
-                //prefixentityfield
-                string prefixentityfield = "";
-                if (configurationdata.Attributes.Contains("auto_prefix_entity_field"))
-                    prefixentityfield = configurationdata.Attributes["auto_prefix_entity_field"].ToString();
-
-                //prefixletter
-                string prefixletter = "";
-                if (configurationdata.Attributes.Contains("auto_prefix_letter"))
-                    prefixletter = configurationdata.Attributes["auto_prefix_letter"].ToString();
-
-                //prefixisdategenerate
-                bool prefixisdategenerate = false;
-                if (configurationdata.Attributes.Contains("auto_prefix_is_date_generate"))
-                    prefixisdategenerate = Convert.ToBoolean(configurationdata.Attributes["auto_prefix_is_date_generate"].ToString());
-
-                //prefixdateformat
-                string prefixdateformat = "";
-                if (configurationdata.Attributes.Contains("auto_prefix_date_format"))
-                    prefixdateformat = configurationdata.Attributes["auto_prefix_date_format"].ToString();
-
-                //prefixseparator
-                string prefixseparator = "";
-                if (configurationdata.Attributes.Contains("auto_prefix_separator"))
-                    prefixseparator = configurationdata.Attributes["auto_prefix_separator"].ToString();
-                if (prefixseparator == "select")
-                    prefixseparator = "";
-
-
-                bool prefixiswithdateseparator = Convert.ToBoolean(configurationdata.Attributes["auto_prefix_is_with_date_separator"].ToString());
-
-                string prefixdateseparator = configurationdata.Attributes["auto_prefix_date_separator"].ToString();
-
-                //suffixentityfield
-                string suffixentityfield = "";
-                if (configurationdata.Attributes.Contains("auto_suffix_entity_field"))
-                    suffixentityfield = configurationdata.Attributes["auto_suffix_entity_field"].ToString();
-
-                //suffixletter
-                string suffixletter = "";
-                if (configurationdata.Attributes.Contains("auto_suffix_letter"))
-                    suffixletter = configurationdata.Attributes["auto_suffix_letter"].ToString();
-
-                bool suffixisdategenerate = Convert.ToBoolean(configurationdata.Attributes["auto_suffix_is_date_generate"].ToString());
-
-                string suffixdateformat = configurationdata.Attributes["auto_suffix_date_format"].ToString();
-
-                string suffixseparator = configurationdata.Attributes["auto_suffix_separator"].ToString();
-                if (suffixseparator == "select")
-                    suffixseparator = "";
-
-                bool suffixiswithdateseparator = Convert.ToBoolean(configurationdata.Attributes["auto_suffix_is_with_date_separator"].ToString());
-
-                string suffixdateseparator = configurationdata.Attributes["auto_suffix_date_separator"].ToString();
-
-                string prefix = "";
-                string suffix = "";
-                string prefixentityext = "";
-                string suffixentityext = "";
-                if (configurationdata.Attributes.Contains("auto_prefix"))
-                    prefix = configurationdata.Attributes["auto_prefix"].ToString();
-                if (configurationdata.Attributes.Contains("auto_suffix"))
-                    suffix = configurationdata.Attributes["auto_suffix"].ToString();
-
-                //get field value
-
-                Entity record = null;
-                if (prefixentityfield != "select" && suffixentityfield != "select")
-                {
-                    record = service.Retrieve(contextPrimaryEntityName, createid, new ColumnSet(prefixentityfield, suffixentityfield));
-                }
-                else if (prefixentityfield != "select")
-                {
-                    record = service.Retrieve(contextPrimaryEntityName, createid, new ColumnSet(prefixentityfield));
-                }
-                else if (suffixentityfield != "select")
-                {
-                    record = service.Retrieve(contextPrimaryEntityName, createid, new ColumnSet(suffixentityfield));
-                }
-
-
-                if (record != null)
-                {
-                    if (prefixentityfield != "select")
-                    {
-                        if (record.Attributes.Contains(prefixentityfield))
-                        {
-                            prefixentityext = record.Attributes[prefixentityfield].ToString();
-
-                            int prefixentityfieldlength = prefixentityext.Length;
-                            int prefixletterlength = Convert.ToInt32(prefixletter);
-                            if (prefixentityfieldlength > prefixletterlength)
-                            {
-                                prefixentityext = prefixentityext.Substring(0, prefixletterlength);
-                            }
-                        }
-                    }
-
-                    if (suffixentityfield != "select")
-                    {
-                        if (record.Attributes.Contains(suffixentityfield))
-                        {
-                            suffixentityext = record.Attributes[suffixentityfield].ToString();
-
-                            int suffixentityfieldlength = suffixentityext.Length;
-                            int suffixletterlength = Convert.ToInt32(suffixletter);
-                            if (suffixentityfieldlength > suffixletterlength)
-                            {
-                                suffixentityext = suffixentityext.Substring(0, suffixletterlength);
-                            }
-                        }
-                    }
-                }
-
-
-                string prefixdate = "";
-                string suffixdate = "";
-                if (prefixisdategenerate)
-                {
-                    string[] dateformat = prefixdateformat.Split(',');
-                    string format1 = dateformat[0];
-                    string format2 = dateformat[1];
-                    string format3 = dateformat[2];
-
-                    string currentday = DateTime.Now.ToString("dd");
-                    string currentmonth = DateTime.Now.ToString("MM"); ;
-                    string currentyy = DateTime.Now.ToString("yy"); ;
-                    string currentyyyy = DateTime.Now.ToString("yyyy"); ;
-                    string currentmonthstring = DateTime.Now.ToString("MMM"); ;
-
-
-                    string format1name = "";
-                    if (format1 == "MM")
-                        format1name = currentmonth;
-                    else if (format1 == "DD")
-                        format1name = currentday;
-                    else if (format1 == "YY")
-                        format1name = currentyy;
-                    else if (format1 == "YYYY")
-                        format1name = currentyyyy;
-                    else if (format1 == "Month")
-                        format1name = currentmonthstring;
-                    else
-                        format1name = "";
-
-                    string format2name = "";
-                    if (format2 == "MM")
-                        format2name = currentmonth;
-                    else if (format2 == "DD")
-                        format2name = currentday;
-                    else if (format2 == "YY")
-                        format2name = currentyy;
-                    else if (format2 == "YYYY")
-                        format2name = currentyyyy;
-                    else if (format2 == "Month")
-                        format2name = currentmonthstring;
-                    else
-                        format2name = "";
-
-                    string format3name = "";
-                    if (format3 == "MM")
-                        format3name = currentmonth;
-                    else if (format3 == "DD")
-                        format3name = currentday;
-                    else if (format3 == "YY")
-                        format3name = currentyy;
-                    else if (format3 == "YYYY")
-                        format3name = currentyyyy;
-                    else if (format3 == "Month")
-                        format3name = currentmonthstring;
-                    else
-                        format3name = "";
-
-                    if (prefixiswithdateseparator)
-                    {
-                        string datesep = prefixdateseparator;
-
-                        if (format1name != "")
-                        {
-                            if (format2name != "")
-                                format1name = format1name + datesep;
-                            if (format2name == "" && format3name != "")
-                                format1name = format1name + datesep;
-                        }
-
-                        if (format2name != "")
-                        {
-                            if (format3name != "")
-                                format2name = format2name + datesep;
-                        }
-
-                        prefixdate = format1name + format2name + format3name;
-                    }
-                    else
-                    {
-                        prefixdate = format1name + format2name + format3name;
-                    }
-
-                }
-                if (suffixisdategenerate)
-                {
-                    string[] dateformat = suffixdateformat.Split(',');
-                    string format1 = dateformat[0];
-                    string format2 = dateformat[1];
-                    string format3 = dateformat[2];
-
-                    string currentday = DateTime.Now.ToString("dd");
-                    string currentmonth = DateTime.Now.ToString("MM"); ;
-                    string currentyy = DateTime.Now.ToString("yy"); ;
-                    string currentyyyy = DateTime.Now.ToString("yyyy"); ;
-                    string currentmonthstring = DateTime.Now.ToString("MMM"); ;
-
-
-                    string format1name = "";
-                    if (format1 == "MM")
-                        format1name = currentmonth;
-                    else if (format1 == "DD")
-                        format1name = currentday;
-                    else if (format1 == "YY")
-                        format1name = currentyy;
-                    else if (format1 == "YYYY")
-                        format1name = currentyyyy;
-                    else if (format1 == "Month")
-                        format1name = currentmonthstring;
-                    else
-                        format1name = "";
-
-                    string format2name = "";
-                    if (format2 == "MM")
-                        format2name = currentmonth;
-                    else if (format2 == "DD")
-                        format2name = currentday;
-                    else if (format2 == "YY")
-                        format2name = currentyy;
-                    else if (format2 == "YYYY")
-                        format2name = currentyyyy;
-                    else if (format2 == "Month")
-                        format2name = currentmonthstring;
-                    else
-                        format2name = "";
-
-                    string format3name = "";
-                    if (format3 == "MM")
-                        format3name = currentmonth;
-                    else if (format3 == "DD")
-                        format3name = currentday;
-                    else if (format3 == "YY")
-                        format3name = currentyy;
-                    else if (format3 == "YYYY")
-                        format3name = currentyyyy;
-                    else if (format3 == "Month")
-                        format3name = currentmonthstring;
-                    else
-                        format3name = "";
-
-                    if (suffixiswithdateseparator)
-                    {
-                        string datesep = suffixdateseparator;
-
-                        if (format1name != "")
-                        {
-                            if (format2name != "")
-                                format1name = format1name + datesep;
-                            if (format2name == "" && format3name != "")
-                                format1name = format1name + datesep;
-                        }
-
-                        if (format2name != "")
-                        {
-                            if (format3name != "")
-                                format2name = format2name + datesep;
-                        }
-
-                        suffixdate = format1name + format2name + format3name;
-                    }
-                    else
-                    {
-                        suffixdate = format1name + format2name + format3name;
-                    }
-                }
-
-                string prefixfinal = "";
-                if (prefixentityext != "")
-                {
-                    prefixfinal = prefixentityext + prefixseparator + prefixdate;
-                }
-                else
-                {
-                    prefixfinal = prefixdate;
-                }
-
-                string suffixfinal = "";
-                if (suffixentityext != "")
-                {
-                    suffixfinal = suffixentityext + suffixseparator + suffixdate;
-                }
-                else
-                {
-                    suffixfinal = suffixdate;
-                }
-
-
-                if (!appentity.Attributes.Contains("auto_current_position"))
-                {
-                    latestgeneratedvalue = (Convert.ToInt32(startposition) - autoincrementby).ToString();
-                }
-                else
-                {
-                    latestgeneratedvalue = appentity.Attributes["auto_current_position"].ToString();
-                }
-
-                autonumber = (Convert.ToInt32(latestgeneratedvalue) + autoincrementby).ToString();
-
-                if (autonumber.Length < startposition.Length)
-                {
-                    autonumber = Convert.ToInt32(autonumber).ToString(new String('0', startposition.Length));
-                }
-
-                string mainprefixfinal = "";
-                if (prefixfinal == "" && suffixfinal == "")
-                {
-                    mainprefixfinal = prefix + autonumber + suffix;
-                }
-                else if (prefixfinal == "")
-                {
-                    mainprefixfinal = prefix + autonumber + suffix + mainseparator + suffixfinal;
-                }
-                else if (suffixfinal == "")
-                {
-                    mainprefixfinal = prefixfinal + mainseparator + prefix + autonumber + suffix;
-                }
-                else
-                {
-                    mainprefixfinal = prefixfinal + mainseparator + prefix + autonumber + suffix + mainseparator + suffixfinal;
-                }
-
-                return mainprefixfinal;
+                record = service.Retrieve(contextPrimaryEntityName, createid, new ColumnSet(prefixentityfield, suffixentityfield));
             }
-            catch (Exception)
+            else if (prefixentityfield != "select")
             {
-                throw;
+                record = service.Retrieve(contextPrimaryEntityName, createid, new ColumnSet(prefixentityfield));
             }
+            else if (suffixentityfield != "select")
+            {
+                record = service.Retrieve(contextPrimaryEntityName, createid, new ColumnSet(suffixentityfield));
+            }
+
+
+            if (record != null)
+            {
+                if (prefixentityfield != "select")
+                {
+                    if (record.Attributes.Contains(prefixentityfield))
+                    {
+                        prefixentityext = record.Attributes[prefixentityfield].ToString();
+
+                        int prefixentityfieldlength = prefixentityext.Length;
+                        int prefixletterlength = Convert.ToInt32(prefixletter);
+                        if (prefixentityfieldlength > prefixletterlength)
+                        {
+                            prefixentityext = prefixentityext.Substring(0, prefixletterlength);
+                        }
+                    }
+                }
+
+                if (suffixentityfield != "select")
+                {
+                    if (record.Attributes.Contains(suffixentityfield))
+                    {
+                        suffixentityext = record.Attributes[suffixentityfield].ToString();
+
+                        int suffixentityfieldlength = suffixentityext.Length;
+                        int suffixletterlength = Convert.ToInt32(suffixletter);
+                        if (suffixentityfieldlength > suffixletterlength)
+                        {
+                            suffixentityext = suffixentityext.Substring(0, suffixletterlength);
+                        }
+                    }
+                }
+            }
+
+
+            string prefixdate = "";
+            string suffixdate = "";
+            if (prefixisdategenerate)
+            {
+                string[] dateformat = prefixdateformat.Split(',');
+                string format1 = dateformat[0];
+                string format2 = dateformat[1];
+                string format3 = dateformat[2];
+
+                string currentday = DateTime.Now.ToString("dd");
+                string currentmonth = DateTime.Now.ToString("MM"); ;
+                string currentyy = DateTime.Now.ToString("yy"); ;
+                string currentyyyy = DateTime.Now.ToString("yyyy"); ;
+                string currentmonthstring = DateTime.Now.ToString("MMM"); ;
+
+
+                string format1name = "";
+                if (format1 == "MM")
+                    format1name = currentmonth;
+                else if (format1 == "DD")
+                    format1name = currentday;
+                else if (format1 == "YY")
+                    format1name = currentyy;
+                else if (format1 == "YYYY")
+                    format1name = currentyyyy;
+                else if (format1 == "Month")
+                    format1name = currentmonthstring;
+                else
+                    format1name = "";
+
+                string format2name = "";
+                if (format2 == "MM")
+                    format2name = currentmonth;
+                else if (format2 == "DD")
+                    format2name = currentday;
+                else if (format2 == "YY")
+                    format2name = currentyy;
+                else if (format2 == "YYYY")
+                    format2name = currentyyyy;
+                else if (format2 == "Month")
+                    format2name = currentmonthstring;
+                else
+                    format2name = "";
+
+                string format3name = "";
+                if (format3 == "MM")
+                    format3name = currentmonth;
+                else if (format3 == "DD")
+                    format3name = currentday;
+                else if (format3 == "YY")
+                    format3name = currentyy;
+                else if (format3 == "YYYY")
+                    format3name = currentyyyy;
+                else if (format3 == "Month")
+                    format3name = currentmonthstring;
+                else
+                    format3name = "";
+
+                if (prefixiswithdateseparator)
+                {
+                    string datesep = prefixdateseparator;
+
+                    if (format1name != "")
+                    {
+                        if (format2name != "")
+                            format1name = format1name + datesep;
+                        if (format2name == "" && format3name != "")
+                            format1name = format1name + datesep;
+                    }
+
+                    if (format2name != "")
+                    {
+                        if (format3name != "")
+                            format2name = format2name + datesep;
+                    }
+
+                    prefixdate = format1name + format2name + format3name;
+                }
+                else
+                {
+                    prefixdate = format1name + format2name + format3name;
+                }
+
+            }
+            if (suffixisdategenerate)
+            {
+                string[] dateformat = suffixdateformat.Split(',');
+                string format1 = dateformat[0];
+                string format2 = dateformat[1];
+                string format3 = dateformat[2];
+
+                string currentday = DateTime.Now.ToString("dd");
+                string currentmonth = DateTime.Now.ToString("MM"); ;
+                string currentyy = DateTime.Now.ToString("yy"); ;
+                string currentyyyy = DateTime.Now.ToString("yyyy"); ;
+                string currentmonthstring = DateTime.Now.ToString("MMM"); ;
+
+
+                string format1name = "";
+                if (format1 == "MM")
+                    format1name = currentmonth;
+                else if (format1 == "DD")
+                    format1name = currentday;
+                else if (format1 == "YY")
+                    format1name = currentyy;
+                else if (format1 == "YYYY")
+                    format1name = currentyyyy;
+                else if (format1 == "Month")
+                    format1name = currentmonthstring;
+                else
+                    format1name = "";
+
+                string format2name = "";
+                if (format2 == "MM")
+                    format2name = currentmonth;
+                else if (format2 == "DD")
+                    format2name = currentday;
+                else if (format2 == "YY")
+                    format2name = currentyy;
+                else if (format2 == "YYYY")
+                    format2name = currentyyyy;
+                else if (format2 == "Month")
+                    format2name = currentmonthstring;
+                else
+                    format2name = "";
+
+                string format3name = "";
+                if (format3 == "MM")
+                    format3name = currentmonth;
+                else if (format3 == "DD")
+                    format3name = currentday;
+                else if (format3 == "YY")
+                    format3name = currentyy;
+                else if (format3 == "YYYY")
+                    format3name = currentyyyy;
+                else if (format3 == "Month")
+                    format3name = currentmonthstring;
+                else
+                    format3name = "";
+
+                if (suffixiswithdateseparator)
+                {
+                    string datesep = suffixdateseparator;
+
+                    if (format1name != "")
+                    {
+                        if (format2name != "")
+                            format1name = format1name + datesep;
+                        if (format2name == "" && format3name != "")
+                            format1name = format1name + datesep;
+                    }
+
+                    if (format2name != "")
+                    {
+                        if (format3name != "")
+                            format2name = format2name + datesep;
+                    }
+
+                    suffixdate = format1name + format2name + format3name;
+                }
+                else
+                {
+                    suffixdate = format1name + format2name + format3name;
+                }
+            }
+
+            string prefixfinal = "";
+            if (prefixentityext != "")
+            {
+                prefixfinal = prefixentityext + prefixseparator + prefixdate;
+            }
+            else
+            {
+                prefixfinal = prefixdate;
+            }
+
+            string suffixfinal = "";
+            if (suffixentityext != "")
+            {
+                suffixfinal = suffixentityext + suffixseparator + suffixdate;
+            }
+            else
+            {
+                suffixfinal = suffixdate;
+            }
+
+
+            if (!appentity.Attributes.Contains("auto_current_position"))
+            {
+                latestgeneratedvalue = (Convert.ToInt32(startposition) - autoincrementby).ToString();
+            }
+            else
+            {
+                latestgeneratedvalue = appentity.Attributes["auto_current_position"].ToString();
+            }
+
+            autonumber = (Convert.ToInt32(latestgeneratedvalue) + autoincrementby).ToString();
+
+            if (autonumber.Length < startposition.Length)
+            {
+                autonumber = Convert.ToInt32(autonumber).ToString(new String('0', startposition.Length));
+            }
+
+            string mainprefixfinal = "";
+            if (prefixfinal == "" && suffixfinal == "")
+            {
+                mainprefixfinal = prefix + autonumber + suffix;
+            }
+            else if (prefixfinal == "")
+            {
+                mainprefixfinal = prefix + autonumber + suffix + mainseparator + suffixfinal;
+            }
+            else if (suffixfinal == "")
+            {
+                mainprefixfinal = prefixfinal + mainseparator + prefix + autonumber + suffix;
+            }
+            else
+            {
+                mainprefixfinal = prefixfinal + mainseparator + prefix + autonumber + suffix + mainseparator + suffixfinal;
+            }
+
+            return mainprefixfinal;
         }
 
         public string EncryptString(string plainText)
